@@ -136,9 +136,9 @@ namespace AVM.api
         {
             double sum = 0, sq = 0;
             foreach (float g in v) { sum += g; sq += g * g; }
-            double mean = sum / v.Length, var = sq - sum * mean;
-            if (var < v.Length) return null; // less than one gray level of spread
-            float norm = (float)Math.Sqrt(var);
+            double mean = sum / v.Length, spread = sq - sum * mean;
+            if (spread < v.Length) return null; // less than one gray level of spread
+            float norm = (float)Math.Sqrt(spread);
             return Array.ConvertAll(v, g => (float)((g - mean) / norm));
         }
 
