@@ -80,7 +80,7 @@ namespace AVM.api
                         int data = r.ReadInt32();
                         ulong hits = r.ReadUInt64();
                         byte[] view = r.ReadBytes((_objSize.Width >> _levels) * (_objSize.Height >> _levels));
-                        Learn(Array.ConvertAll(view, g => (float)g), data).Hits = hits;
+                        Learn(Normalise(Array.ConvertAll(view, g => (float)g)), data).Hits = hits;
                     }
                 }
                 return true;
@@ -142,10 +142,8 @@ namespace AVM.api
             return Array.ConvertAll(v, g => (float)((g - mean) / norm));
         }
 
-        ABase Learn(float[] region, int data)
+        ABase Learn(float[] view, int data)
         {
-            float[] view = Normalise(region);
-            if (view == null) return null;
             ABase b = new ABase { View = view, Data = Marshal.AllocHGlobal(sizeof(int)), Hits = 1 };
             Marshal.WriteInt32(b.Data, data);
             _bases.Add(b);
@@ -177,10 +175,11 @@ namespace AVM.api
                 _small = null;
             }
             _wrRdCounter++;
-            float[] region = Region(rect.X >> _levels, rect.Y >> _levels);
+            float[] view = Normalise(Region(rect.X >> _levels, rect.Y >> _levels));
             ABase like;
-            if (Best(Normalise(region), data, out like) >= cWriteSim) like.Hits++;
-            else if (!update || (like = Learn(region, data)) == null) return;
+            if (Best(view, data, out like) >= cWriteSim) like.Hits++;
+            else if (update && view != null) like = Learn(view, data);
+            else return;
             _curIndex = _bases.IndexOf(like);
         }
 
@@ -226,7 +225,7 @@ namespace AVM.api
                 Rectangle rect = new Rectangle(f.Item2.X << _levels, f.Item2.Y << _levels, _objSize.Width, _objSize.Height);
                 if (tracked.Exists(t => t.ObjRect.IntersectsWith(rect))) continue;
                 int data = Marshal.ReadInt32(f.Item3.Data);
-                if (integrate && f.Item1 < writeThreshold) Learn(Region(f.Item2.X, f.Item2.Y), data);
+                if (integrate && f.Item1 < writeThreshold) Learn(Normalise(Region(f.Item2.X, f.Item2.Y)), data);
                 MCvObjDsr32S obj = new MCvObjDsr32S { ObjRect = rect, Data = data, Trj = Follow(rect, data) };
                 tracked.Add(obj);
                 objects.Push(obj);
