@@ -88,7 +88,7 @@ namespace RcgExample
         /// </summary>
         void ProcessFrame(object sender, EventArgs e)
         {
-            using (Image<Bgr, byte> frame = _capture.QueryFrame()) // Получаем кадр
+            Image<Bgr, byte> frame = _capture.QueryFrame(); // Получаем кадр
             using (MemStorage mStor = new MemStorage()) // Хранилище для внутренних объектов библиотеки для анализа видео
             {
                 // Rewinding to zero milliseconds loops the video; this call shows no frame and
@@ -222,8 +222,11 @@ namespace RcgExample
                 mStor.Clear();
 
                 // Shows the annotated frame; drawing above always happens before this so all
-                // overlays appear.
+                // overlays appear. The box paints the frame it holds, so only the one shown before
+                // is released.
+                IDisposable shownFrame = capturedImageBox.Image;
                 capturedImageBox.Image = frame;
+                if (shownFrame != null) shownFrame.Dispose();
             }
         }
     }

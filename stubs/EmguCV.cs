@@ -182,17 +182,15 @@ namespace Emgu.CV
 
 namespace Emgu.CV.UI
 {
-    /// <summary>A picture box that shows a copy of the last image given, so the caller may dispose its own.</summary>
+    /// <summary>A picture box that keeps the last image given and paints its bitmap, so the caller must not dispose it while it is shown.</summary>
     public class ImageBox : PictureBox
     {
+        Image<Bgr, byte> _image;
+
         public new Image<Bgr, byte> Image
         {
-            set
-            {
-                System.Drawing.Image shown = base.Image;
-                base.Image = new Bitmap(value.Bitmap);
-                if (shown != null) shown.Dispose();
-            }
+            get { return _image; }
+            set { _image = value; base.Image = value.Bitmap; }
         }
     }
 }
