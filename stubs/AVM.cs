@@ -208,24 +208,25 @@ namespace AVM.api
         {
             float[,] small = Small();
             int w = _objSize.Width >> _levels, h = _objSize.Height >> _levels;
-            List<Tuple<double, Point, ABase>> found = new List<Tuple<double, Point, ABase>>();
+            List<Tuple<double, Point, ABase, float[]>> found = new List<Tuple<double, Point, ABase, float[]>>();
             for (int y = 0; y + h <= small.GetLength(0); y++)
                 for (int x = 0; x + w <= small.GetLength(1); x++)
                 {
                     ABase b;
-                    double sim = Best(Normalise(Region(x, y)), null, out b);
-                    if (sim >= readThreshold) found.Add(Tuple.Create(sim, new Point(x, y), b));
+                    float[] view = Normalise(Region(x, y));
+                    double sim = Best(view, null, out b);
+                    if (sim >= readThreshold) found.Add(Tuple.Create(sim, new Point(x, y), b, view));
                 }
             found.Sort((a, b) => b.Item1.CompareTo(a.Item1));
 
             Seq<MCvObjDsr32S> objects = new Seq<MCvObjDsr32S>(storage);
             List<MCvObjDsr32S> tracked = new List<MCvObjDsr32S>();
-            foreach (Tuple<double, Point, ABase> f in found)
+            foreach (Tuple<double, Point, ABase, float[]> f in found)
             {
                 Rectangle rect = new Rectangle(f.Item2.X << _levels, f.Item2.Y << _levels, _objSize.Width, _objSize.Height);
                 if (tracked.Exists(t => t.ObjRect.IntersectsWith(rect))) continue;
                 int data = Marshal.ReadInt32(f.Item3.Data);
-                if (integrate && f.Item1 < writeThreshold) Learn(Normalise(Region(f.Item2.X, f.Item2.Y)), data);
+                if (integrate && f.Item1 < writeThreshold) Learn(f.Item4, data);
                 MCvObjDsr32S obj = new MCvObjDsr32S { ObjRect = rect, Data = data, Trj = Follow(rect, data) };
                 tracked.Add(obj);
                 objects.Push(obj);
