@@ -180,9 +180,8 @@ namespace RcgExample
                             );
                         // Each tracked item carries its region, trajectory and the object index
                         // stored at training.
-                        foreach (MCvObjDsr32S item in objList)
+                        foreach (MCvObjDsr32S el in objList)
                         {
-                            MCvObjDsr32S el = item;
                             // Рисуем область, в которой объект был найден
                             frame.Draw(el.ObjRect, new Bgr(Color.Blue), 2);
 
